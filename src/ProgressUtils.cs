@@ -1,0 +1,273 @@
+namespace WebSupergoo.ABCUpload6
+{
+    using System;
+    using System.Reflection;
+    using System.Web;
+    using System.Web.Caching;
+    using System.Web.Configuration;
+    using System.Configuration;
+    using System.Web.Hosting;
+    using System.Web.Security;
+    using System.IO;
+
+    internal class ProgressUtils
+    {
+        public static StateInfo CreateState(string inID)
+        {
+            int id = 0;
+            try
+            {
+                // An ID that is not numeric falls back to a freshly allocated shared ID.
+                id = Convert.ToInt32(inID);
+            }
+            catch
+            {
+                id = SharedState.GetNewID();
+            }
+            return SharedState.Create(id);
+        }
+
+        public static void DoUpload(ProgressModule inModule, HttpApplication inApp, StateInfo inState, Settings inSet, string inDumpPath)
+        {
+            int chunkSize = inSet.Advanced.ChunkSize;
+            HttpWorkerRequest workerRequest = GetWorkerRequest(inApp);
+            DataStore data = new DataStore();
+            // ContentLength counts down as bytes arrive. The local copy "length" keeps the
+            // original total for progress reporting.
+            int contentLength = inApp.Request.ContentLength;
+            int codePage = inApp.Request.ContentEncoding.CodePage;
+
+            inState.Note = inSet.Notes.GettingSize;
+            inModule.DoUpdateProgress(inState.ID);
+
+            int length = contentLength;
+
+            inState.SetState(0, length);
+            inModule.DoUpdateProgress(inState.ID);
+
+            inState.Note = inSet.Notes.CheckingSize;
+            inModule.DoUpdateProgress(inState.ID);
+
+            int maxRequestLength = GetMaxRequestLength(inApp);
+
+            // The request is rejected before any body is read. The limit comes from the
+            // httpRuntime configuration, or 8 MB if that cannot be read.
+            if (length > maxRequestLength)
+            {
+                inState.Note = inSet.Notes.UploadTooLarge;
+                inModule.DoUpdateProgress(inState.ID);
+                return;
+            }
+
+            data.Init(inSet, codePage);
+
+            inState.Note = inSet.Notes.Preloading;
+            inModule.DoUpdateProgress(inState.ID);
+
+            if (contentLength > 0)
+            {
+                byte[] preloadedEntityBody = workerRequest.GetPreloadedEntityBody();
+                if (preloadedEntityBody != null)
+                {
+                    // A chunk size of 10 or less is treated as unset, so the preload size is used
+                    // instead.
+                    if (chunkSize <= 10)
+                    {
+                        chunkSize = preloadedEntityBody.Length;
+                    }
+                    // Bytes the server already preloaded are counted as received, so the loop
+                    // below reads only the remainder.
+                    contentLength -= preloadedEntityBody.Length;
+                    inState.FileName = data.Add(preloadedEntityBody);
+                    inState.SetState(preloadedEntityBody.Length, length);
+                    inModule.DoUpdateProgress(inState.ID);
+                }
+            }
+
+            inState.Note = inSet.Notes.Transferring;
+            inModule.DoUpdateProgress(inState.ID);
+
+            while (contentLength > 0)
+            {
+                byte[] buffer;
+                // The last read is trimmed so it never asks for more than the bytes still
+                // expected.
+                if (chunkSize > contentLength)
+                {
+                    chunkSize = contentLength;
+                }
+                buffer = new byte[chunkSize];
+                int num2 = workerRequest.ReadEntityBody(buffer, chunkSize);
+                // A read of zero or less means the client stopped sending. Everything gathered so
+                // far is discarded and the request is left unfinished.
+                if (num2 <= 0)
+                {
+                    inState.Note = inSet.Notes.UploadStopped;
+                    inModule.DoUpdateProgress(inState.ID);
+                    data.Clear();
+                    return;
+                }
+                contentLength -= num2;
+                if (num2 < chunkSize)
+                {
+                    // The buffer is shrunk to the bytes actually read, so DataStore never receives
+                    // trailing zeros.
+                    Array.Resize(ref buffer, num2);
+                }
+                inState.SetState(length - contentLength, length);
+                inState.FileName = data.Add(buffer);
+                inModule.DoUpdateProgress(inState.ID);
+                buffer = null;
+            }
+
+            // When a dump path is given, the data is reloaded from that file. Its boundary then
+            // replaces the request's content type.
+            if (inDumpPath != null)
+            {
+                data.Clear();
+                string boundary = ReadUploadData(inDumpPath, data, chunkSize);
+                SetContentType(inApp.Request, boundary);
+            }
+
+            // The gathered body is handed back to the worker request, so the rest of ASP.NET reads
+            // it as if it were preloaded.
+            byte[] buffer2 = data.GetUploadData(length);
+
+            SetUploadData(workerRequest, buffer2);
+
+            data.FinishUp(inApp, inSet);
+
+            inState.Note = inSet.Notes.Finishing;
+            inModule.DoUpdateProgress(inState.ID);
+        }
+
+        private static int GetMaxRequestLength(HttpApplication inApp)
+        {
+            int maxRequestLength = 0x800000;
+            try
+            {
+                Configuration cfg = WebConfigurationManager.OpenWebConfiguration("~");
+                HttpRuntimeSection section = (HttpRuntimeSection)cfg.GetSection("system.web/httpRuntime");
+                // The configuration value is in kilobytes; for example, 4096 becomes 4,194,304
+                // bytes.
+                maxRequestLength = section.MaxRequestLength * 0x400;
+            }
+            catch (Exception ex)
+            {
+                Log.UniqueError("Unable to get maximum request length.", ex.Message);
+            }
+            return maxRequestLength;
+        }
+
+        private static HttpWorkerRequest GetWorkerRequest(HttpApplication inApp)
+        {
+            BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public;
+            Type type = inApp.Context.GetType();
+            HttpWorkerRequest value = null;
+            try
+            {
+                // The worker request is not public on HttpContext, so it is fetched by reflection.
+                // On failure this returns null.
+                value = (HttpWorkerRequest)type.GetProperty("WorkerRequest", flags).GetValue(inApp.Context, null);
+            }
+            catch (Exception ex)
+            {
+                Log.UniqueError("Unable to get worker thread.", ex.Message);
+
+            }
+            return value;
+        }
+
+        public static string ReadUploadData(string inFilePath, DataStore inData, int inChunkSize)
+        {
+            FileStream stream = new FileStream(inFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+            long i = stream.Length;
+            while (i > 0L)
+            {
+                byte[] buffer;
+                // The final piece is sized to the bytes left, so the file is cut into chunks with
+                // no extra bytes.
+                if (i < inChunkSize)
+                {
+                    buffer = new byte[i];
+                }
+                else
+                {
+                    buffer = new byte[inChunkSize];
+                }
+                stream.Read(buffer, 0, buffer.Length);
+                inData.Add(buffer);
+                i -= buffer.Length;
+            }
+            stream.Close();
+            return inData.GetBoundary();
+        }
+
+        private static void SetContentType(HttpRequest inReq, string inValue)
+        {
+            BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public;
+            Type type = inReq.GetType();
+            try
+            {
+                // This writes the private field behind Request.ContentType. If the field is
+                // missing, the error is only logged.
+                type.GetField("_contentType", flags).SetValue(inReq, inValue);
+            }
+            catch (Exception ex)
+            {
+                Log.UniqueError("Unable to set content type.", ex.Message);
+            }
+        }
+
+        private static byte[] SetUploadData(HttpWorkerRequest inWR, byte[] inData)
+        {
+            BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public;
+            Type type = inWR.GetType();
+            int length = inData.Length;
+
+            // The loop walks up the type hierarchy to whichever of the two known worker-request
+            // classes is present. Each one keeps its body in differently named private fields.
+            while ((type != null) && (type.FullName != "System.Web.Hosting.ISAPIWorkerRequest") && (type.FullName != "Microsoft.VisualStudio.WebHost.Request"))
+            {
+                type = type.BaseType;
+            }
+
+            if (type == null)
+            {
+                Log.UniqueError("Unable to set upload data.");
+            }
+
+            if ((type != null) && (type.FullName == "System.Web.Hosting.ISAPIWorkerRequest"))
+            {
+                try
+                {
+                    // Available and total length are both set to the new buffer size, and the
+                    // preload is marked as consumed, so ASP.NET takes the whole body from this
+                    // buffer.
+                    type.GetField("_contentAvailLength", flags).SetValue(inWR, length);
+                    type.GetField("_contentTotalLength", flags).SetValue(inWR, length);
+                    type.GetField("_preloadedContent", flags).SetValue(inWR, inData);
+                    type.GetField("_preloadedContentRead", flags).SetValue(inWR, true);
+                }
+                catch (Exception ex)
+                {
+                    Log.UniqueError("Unable to set upload data properties.", ex.Message);
+                }
+            }
+            if ((type != null) && (type.FullName == "Microsoft.VisualStudio.WebHost.Request"))
+            {
+                try
+                {
+                    type.GetField("_contentLength", flags).SetValue(inWR, length);
+                    type.GetField("_preloadedContent", flags).SetValue(inWR, inData);
+                    type.GetField("_preloadedContentLength", flags).SetValue(inWR, length);
+                }
+                catch (Exception ex)
+                {
+                    Log.UniqueError("Unable to set debug upload data properties.", ex.Message);
+                }
+            }
+            return inData;
+        }
+    }
+}
