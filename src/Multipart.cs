@@ -234,6 +234,11 @@ namespace WebSupergoo.ABCUpload6
 				}
 			}
 
+			public long DataLength
+			{
+				get {return mDataLen;}
+			}
+
 			public string FieldName
 			{ 
 				get {return mFieldName;}

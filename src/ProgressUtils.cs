@@ -161,14 +161,12 @@ namespace WebSupergoo.ABCUpload6
 
         private static HttpWorkerRequest GetWorkerRequest(HttpApplication inApp)
         {
-            BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public;
-            Type type = inApp.Context.GetType();
             HttpWorkerRequest value = null;
             try
             {
-                // The worker request is not public on HttpContext, so it is fetched by reflection.
-                // On failure this returns null.
-                value = (HttpWorkerRequest)type.GetProperty("WorkerRequest", flags).GetValue(inApp.Context, null);
+                // The worker request is not public on HttpContext; both ASP.NET and Mono hand it
+                // out through IServiceProvider. On failure this returns null.
+                value = (HttpWorkerRequest)((IServiceProvider)inApp.Context).GetService(typeof(HttpWorkerRequest));
             }
             catch (Exception ex)
             {
