@@ -667,9 +667,8 @@ namespace WebSupergoo.ABCUpload6
 
 				ms.Close();
 
-				// GetBuffer returns the whole internal array, which can be longer than the written
-				// data when inExpectedSize exceeds it.
-				return ms.GetBuffer();
+				// ToArray returns only the written data, however much capacity was reserved.
+				return ms.ToArray();
 			}
 
 			public bool IsMultipart
@@ -689,8 +688,8 @@ namespace WebSupergoo.ABCUpload6
 				}
 
 				// Only boundaries with at least five leading dashes take the fast path; the scan
-				// below steps by that dash count, which relies on every boundary occurrence
-				// showing a run of dashes somewhere in each step.
+				// below steps by one less than that dash count, so it lands in every run of boundary
+				// dashes, even one that ends in the next-to-last byte, past the loop's last step.
 				if (dashbytes < 5) return false;
 
 				//inbuffer is at least 2 bytes shorter because our boundary may start one byte before and end one byte after
@@ -710,11 +709,11 @@ namespace WebSupergoo.ABCUpload6
 						if (inBuffer[x+1]==(byte)'-' && inBuffer[x+2]==(byte)'-') return false;
 						if (inBuffer[x-1]==(byte)'-' && inBuffer[x-2]==(byte)'-') return false;
 
-						x+=dashbytes;
+						x+=dashbytes - 1;
 					}
 					else
 					{
-						x+=dashbytes;
+						x+=dashbytes - 1;
 					}
 				}
 
