@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Web;
@@ -37,14 +38,23 @@ namespace BackEnd.Tests
 		}
 
 		/// <summary>
-		/// An Upload made without its gated constructor.
+		/// An Upload of the request made without its gated constructor; inForm is the module's form.
 		/// </summary>
-		internal static Upload NewUpload()
+		internal static Upload NewUpload(HttpContext inContext, Multipart.Form inForm = null)
 		{
 			Upload upload = (Upload)FormatterServices.GetUninitializedObject(typeof(Upload));
 			upload.CodePage = 65001;
 			upload.Overwrite = true;
+			typeof(Upload).GetField("mContext", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(upload, inContext);
+			typeof(Upload).GetField("mForm", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(upload, inForm);
 			return upload;
+		}
+
+		internal static string NewFolder()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			return dir;
 		}
 
 		[Fact]
@@ -77,12 +87,11 @@ namespace BackEnd.Tests
 		{
 			string result = AspNetHost.Current.Post("", ContentType, FormBody(), 37, c => {
 				Multipart.Form form = Spool(c, SharedState.Create(78));
-				string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-				Directory.CreateDirectory(dir);
+				string dir = NewFolder();
 				string saved = "";
 				foreach (int i in new int[] {0, 2})
 				{
-					UploadedFile file = new UploadedFile(NewUpload(), form[i]);
+					UploadedFile file = new UploadedFile(NewUpload(c), form[i]);
 					file.SaveAs(dir + "\\" + file.FileName);
 					saved += file.FileName + "=" + File.ReadAllText(Path.Combine(dir, file.FileName)) + "|";
 				}
