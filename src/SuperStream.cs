@@ -62,7 +62,7 @@ namespace WebSupergoo.ABCUpload6
 			long save			= mPosition;
 			long start			= mPosition;
 			int len				= inStr.Length;
-			byte[] buf			= new byte[0x10000 + len];
+			byte[] buf			= new byte[Math.Min(Math.Max(mLength - start,0),0x10000) + len];
 
 			while (start + len <= mLength)
 			{
