@@ -114,9 +114,12 @@ namespace WebSupergoo.ABCUpload6
 
 		public uint GetMacDWORD()
 		{
-			byte[] b			= GetBytes(4);
+			return BytesToDWORD(GetBytes(4));
+		}
 
-			return ((uint)b[0] << 24) | ((uint)b[1] << 16) | ((uint)b[2] << 8) | b[3];
+		private static uint BytesToDWORD(byte[] inBytes)
+		{
+			return ((uint)inBytes[0] << 24) | ((uint)inBytes[1] << 16) | ((uint)inBytes[2] << 8) | inBytes[3];
 		}
 
 		public uint GetOSType()
@@ -137,9 +140,7 @@ namespace WebSupergoo.ABCUpload6
 
 		public static uint StringToOSType(string inType)
 		{
-			byte[] b			= Encoding.ASCII.GetBytes(inType);
-
-			return ((uint)b[0] << 24) | ((uint)b[1] << 16) | ((uint)b[2] << 8) | b[3];
+			return BytesToDWORD(Encoding.ASCII.GetBytes(inType));
 		}
 
 		public static string OSTypeToString(uint inType)
