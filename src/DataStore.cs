@@ -29,6 +29,10 @@ namespace WebSupergoo.ABCUpload6
 		/// Data arriving before we're finished setting things up.
 		/// </summary>
 		private ArrayList		mThreadData;
+		/// <summary>
+		/// The failure that stopped the background thread's last flush, raised by Flush.
+		/// </summary>
+		private System.Exception	mThreadError;
 
 		public DataStore()
 		{
@@ -174,7 +178,7 @@ namespace WebSupergoo.ABCUpload6
 
 		/// <summary>
 		/// If the thread is running then stop it. Move over any contents 
-		/// from the thread data queue into the regular buffers.
+		/// from the thread data queue into the regular buffers. A failure of the thread is raised here.
 		/// </summary>
 		private void Flush()
 		{
@@ -189,6 +193,10 @@ namespace WebSupergoo.ABCUpload6
 					mThread.Abort();
 				}
 				mThread = null;
+			}
+			if (mThreadError != null)
+			{
+				throw mThreadError;
 			}
 		}
 
@@ -220,6 +228,7 @@ namespace WebSupergoo.ABCUpload6
 				{
 					Log.ExceptionDetails(e);
 				}
+				mThreadError = e;
 			}
 		}
 		/// <summary>

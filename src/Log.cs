@@ -82,7 +82,10 @@ namespace WebSupergoo.ABCUpload6
 		public static void UniqueError(string inUniqueMsg, string inDescription)
 		{
 			// The cap is checked before adding, so up to sixteen distinct messages are logged; the
-			// sixteenth also triggers the closing notice, after which nothing more is written.
+			// sixteenth also triggers the closing notice, after which nothing more is written. The
+			// list is shared by all request threads, so it is checked and added to under its lock.
+			lock (sErrorList.SyncRoot)
+			{
 			if (sErrorList.Count <= 15 && !sErrorList.Contains(inUniqueMsg))
 			{
 				// The key is the unique part only, so the same message with different descriptions
@@ -94,6 +97,7 @@ namespace WebSupergoo.ABCUpload6
 				{
 					Error("Many errors have been raised. To avoid cluttering the Event Log no more will be recorded.");
 				}
+			}
 			}
 		}
 

@@ -399,8 +399,10 @@ namespace WebSupergoo.ABCUpload6
 					mData.Clear();
 				}
 
-				catch 
+				catch (Exception e)
 				{
+					Log.UniqueError("Unable to write temporary file \"", mTempFile.Path + "\". " + e.Message);
+					throw;
 				}
 			}
 		}

@@ -37,9 +37,11 @@ namespace WebSupergoo.ABCUpload6 {
             // as it exists.
             DoUpdateProgress(state.ID);
 			
+            bool uploading = false;
             try {
                 Registration.CheckValid();
                 TempFile.SetTempPath(Settings.Current.Advanced.TempDirectory, true);
+                uploading = true;
                 ProgressUtils.DoUpload(this, app, state, Settings.Current, dest);
 			}
 			catch (Exception ex) {
@@ -48,9 +50,10 @@ namespace WebSupergoo.ABCUpload6 {
 				// progress pages can show the error.
 				state.Note = string.Format(Settings.Current.Notes.Exception, ex.Message);
 				DoUpdateProgress(state.ID);
-                // Only UnauthorizedAccessException reaches the caller; every other failure is
-                // reported through the state only.
-                if (ex is UnauthorizedAccessException)
+                // UnauthorizedAccessException and any failure once the upload has begun reach the
+                // caller, since the body may be part read; a failure before is reported through the
+                // state only.
+                if (ex is UnauthorizedAccessException || uploading)
                 {
                     throw ex;
                 }

@@ -17,8 +17,8 @@ namespace WebSupergoo.ABCUpload6
             int id = 0;
             try
             {
-                // An ID that is not numeric falls back to a freshly allocated shared ID.
-                id = Convert.ToInt32(inID);
+                // An ID that is missing or not numeric falls back to a freshly allocated shared ID.
+                id = Int32.Parse(inID);
             }
             catch
             {
@@ -178,6 +178,14 @@ namespace WebSupergoo.ABCUpload6
 
         public static string ReadUploadData(string inFilePath, DataStore inData, int inChunkSize)
         {
+            // The dump file is taken from the temporary folder, and a path that leads out of it is
+            // refused.
+            string folder = Path.GetFullPath(TempFile.GetTempPath().Replace('\\', Path.DirectorySeparatorChar));
+            inFilePath = Path.GetFullPath(Path.Combine(folder, inFilePath.Replace('\\', Path.DirectorySeparatorChar)));
+            if (!inFilePath.StartsWith(folder, StringComparison.Ordinal))
+            {
+                throw new UnauthorizedAccessException("The dump path lies outside the temporary folder.");
+            }
             FileStream stream = new FileStream(inFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
             long i = stream.Length;
             while (i > 0L)
@@ -207,9 +215,9 @@ namespace WebSupergoo.ABCUpload6
             Type type = inReq.GetType();
             try
             {
-                // This writes the private field behind Request.ContentType. If the field is
-                // missing, the error is only logged.
-                type.GetField("_contentType", flags).SetValue(inReq, inValue);
+                // This writes the private field behind Request.ContentType, ASP.NET's or Mono's. If
+                // neither is there, the error is only logged.
+                (type.GetField("_contentType", flags) ?? type.GetField("content_type", flags)).SetValue(inReq, inValue);
             }
             catch (Exception ex)
             {
@@ -224,7 +232,8 @@ namespace WebSupergoo.ABCUpload6
             int length = inData.Length;
 
             // The loop walks up the type hierarchy to whichever of the two known worker-request
-            // classes is present. Each one keeps its body in differently named private fields.
+            // classes is present. Each one keeps its body in differently named private fields; with
+            // neither, the body goes to the request itself where the host allows it.
             while ((type != null) && (type.FullName != "System.Web.Hosting.ISAPIWorkerRequest") && (type.FullName != "Microsoft.VisualStudio.WebHost.Request"))
             {
                 type = type.BaseType;
@@ -232,7 +241,16 @@ namespace WebSupergoo.ABCUpload6
 
             if (type == null)
             {
-                Log.UniqueError("Unable to set upload data.");
+                try
+                {
+                    // Mono's request reads its body from its own input stream, which is given the
+                    // new buffer; on any other host this fails and is logged.
+                    typeof(HttpRequest).GetField("input_stream", flags).SetValue(HttpContext.Current.Request, new MemoryStream(inData, 0, length, false, true));
+                }
+                catch (Exception ex)
+                {
+                    Log.UniqueError("Unable to set upload data.", ex.Message);
+                }
             }
 
             if ((type != null) && (type.FullName == "System.Web.Hosting.ISAPIWorkerRequest"))

@@ -87,7 +87,7 @@ internal class TempFile
 		return TempFile.GetTempPath () + g.ToString () + ".txt";
     }
 
-    private static string GetTempPath ()
+    internal static string GetTempPath ()
     {
 		lock (typeof (TempFile)) {
 			// On first use, clears the per-assembly folder of leftovers and recreates it. If
@@ -124,10 +124,12 @@ internal class TempFile
 			inTest = inTest && sTempPath != inPath;
 			sTempPath = inPath;
 
-			// Opening a stream here throws if the directory cannot be written.
+			// Opening a stream here throws if the directory cannot be written; the test file is then
+			// closed and deleted.
 			if (inTest) {
 				TempFile	tf = new TempFile ();
 				FileStream	fs = tf.FileStream;
+				tf.Dispose ();
 			}
 		}
     }

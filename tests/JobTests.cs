@@ -76,10 +76,10 @@ namespace BackEnd.Tests
 				StateInfo state = SharedState.Create(77);
 				Multipart.Form form = Spool(c, state);
 				return state.BytesDone + "/" + state.BytesTotal + "|" + state.Note + "|" + form.Count + "|"
-					+ File.ReadAllText(form[0].TempFile.Path) + "|" + form[1].FieldName + (form[1].TempFile == null) + "|" + File.ReadAllText(form[2].TempFile.Path);
+					+ File.ReadAllText(form[0].TempFile.Path) + "|" + form[1].FieldName + (form[1].TempFile == null) + "|" + File.ReadAllText(form[2].TempFile.Path) + "|" + c.Request.Form["note"];
 			});
 			int length = FormBody().Length;
-			Assert.Equal(length + "/" + length + "|Finishing...|3|" + DataA + "|noteTrue|" + DataB, result);
+			Assert.Equal(length + "/" + length + "|Finishing...|3|" + DataA + "|noteTrue|" + DataB + "|hello", result);
 		}
 
 		[Fact]

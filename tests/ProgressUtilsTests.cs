@@ -1,4 +1,9 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
 using System.Web;
 using WebSupergoo.ABCUpload6;
 using Xunit;
@@ -34,17 +39,44 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void DumpPathGivesTheFormOfTheDumpedFile()
+		public void DumpPathGivesTheFormOfADumpedFileInTheTempFolderOnly()
 		{
-			string dump = Path.Combine(JobTests.NewFolder(), "dump.txt");
-			File.WriteAllBytes(dump, JobTests.FormBody());
+			string folder = JobTests.NewFolder();
+			string outside = Path.Combine(JobTests.NewFolder(), "dump.txt");
+			File.WriteAllBytes(Path.Combine(folder, "dump.txt"), JobTests.FormBody());
+			File.WriteAllBytes(outside, JobTests.FormBody());
 			// The test web.config names "dump" as the dumpPath query field.
-			string result = AspNetHost.Current.Post("dump=" + dump, "", new byte[0], 10, c => {
-				ProgressUtils.DoUpload(new ProgressModule(), c.ApplicationInstance, SharedState.Create(803), Settings.Current, c.Request.QueryString[Settings.Current.QueryFields.DumpPath]);
-				Multipart.Form form = (Multipart.Form)c.Items[Multipart.Form.KeyName];
-				return form.Count + "|" + form[1].FieldName + "|" + File.ReadAllText(form[2].TempFile.Path);
+			string result = "";
+			foreach (string dump in new string[] {"dump.txt", outside})
+			{
+				result += AspNetHost.Current.Post("dump=" + dump + "&temp=" + folder, "", new byte[0], 10, c => {
+					TempFile.SetTempPath(c.Request.QueryString["temp"], false);
+					ProgressUtils.DoUpload(new ProgressModule(), c.ApplicationInstance, SharedState.Create(803), Settings.Current, c.Request.QueryString[Settings.Current.QueryFields.DumpPath]);
+					Multipart.Form form = (Multipart.Form)c.Items[Multipart.Form.KeyName];
+					return form.Count + "|" + c.Request.Form["note"] + "|" + File.ReadAllText(form[2].TempFile.Path) + "|";
+				});
+			}
+			Assert.Equal("3|hello|" + JobTests.DataB + "|!The dump path lies outside the temporary folder.", result);
+		}
+
+		[Fact]
+		public void FailedWriteToASpooledFileIsRaised()
+		{
+			string result = AspNetHost.Current.Post("", "", new byte[0], 10, c => {
+				byte[] body = JobTests.FormBody();
+				int head = Encoding.ASCII.GetString(body).IndexOf("\r\n\r\n") + 4;
+				DataStore data = new DataStore();
+				data.Init(Settings.Current, 65001);
+				// The first part's headers go to the background thread, which opens the part's temp file.
+				data.Add(body.Take(head).ToArray());
+				Multipart.Form form = (Multipart.Form)typeof(DataStore).GetField("mForm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(data);
+				for (int i = 0; i < 500 && (form.Count == 0 || form[0].TempFile == null); i++) Thread.Sleep(10);
+				form[0].TempFile.FileStream.Dispose();
+				data.Add(body.Skip(head).ToArray());
+				try { data.GetUploadData(body.Length); } catch (ObjectDisposedException) { return "raised"; }
+				return "not raised";
 			});
-			Assert.Equal("3|note|" + JobTests.DataB, result);
+			Assert.Equal("raised", result);
 		}
 	}
 }
