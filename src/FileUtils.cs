@@ -77,11 +77,17 @@ internal class FileUtils
     public	static byte[] ReadDataFromFile (string inPath)
     {
 	FileStream		fs = CreateFileStream (inPath, FileMode.Open, FileAccess.Read);
-	byte[]			data = new byte[fs.Length];
-	int				len = fs.Read (data, 0, data.Length);
+	byte[]			data;
+	int				len;
 
-		// Closed before the length check so a short read does not leave the file open.
-		fs.Close ();
+		// Closed before the length check, and when the read fails, so the file is not left open.
+		try {
+			data = new byte[fs.Length];
+			len = fs.Read (data, 0, data.Length);
+		}
+		finally {
+			fs.Close ();
+		}
 		if (len != (int)data.Length) {
 			throw new IOException ("Could not read all data from file.");
 		}
@@ -120,15 +126,20 @@ internal class FileUtils
 	)
     {
 	byte[]	buffer = new byte[inChunk];
+	int		got;
 
-		// 150000 bytes in 65536-byte chunks copies 65536, 65536, then 18928.
+		// 150000 bytes in 65536-byte chunks copies 65536, 65536, then 18928. A read may give
+		// fewer bytes than asked for; only those are written, and a source that ends early throws.
 		while (inLen > 0) {
 			if (inLen < inChunk) {
 				inChunk = (int)inLen;
 			}
-			inSrc.Read (buffer, 0, inChunk);
-			inDst.Write (buffer, 0, inChunk);
-			inLen -= inChunk;
+			got = inSrc.Read (buffer, 0, inChunk);
+			if (got <= 0) {
+				throw new IOException ("Could not read all data from stream.");
+			}
+			inDst.Write (buffer, 0, got);
+			inLen -= got;
 		}
     } // StreamToStream
 
@@ -139,12 +150,16 @@ internal class FileUtils
 	FileStream	fs = CreateFileStream (inPath, m, FileAccess.Write);
 	long		save = inSource.Position;
 
-		// Copies the whole source from its start and restores its position afterwards.
-		inSource.Position = 0;
-		StreamToStream (inSource, fs);
-		inSource.Position = save;
-
-		fs.Close ();
+		// Copies the whole source from its start and restores its position afterwards. The file
+		// is closed even when the copy fails.
+		try {
+			inSource.Position = 0;
+			StreamToStream (inSource, fs);
+			inSource.Position = save;
+		}
+		finally {
+			fs.Close ();
+		}
     } // WriteDataToFile
 
     public	static void WriteDataToFile (string inPath, bool inOverwrite, byte[] inSource, int inStart, int inLength)

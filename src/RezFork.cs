@@ -28,8 +28,8 @@ namespace WebSupergoo.ABCUpload6
 		/// </summary>
 		public void GetRezByID(uint inType, ushort inID, out int outData, out int outLen)
 		{
-			// Every bound below is checked against the last valid byte index so no read falls
-			// outside the stream.
+			// Every range below is checked by its own last byte against the last valid byte index
+			// so no read falls outside the stream; a range may end with the stream.
 			int last =  (int) (mStream.Length - 1);
 			int numTypes = 0;
 			int numRes = 0;
@@ -38,7 +38,7 @@ namespace WebSupergoo.ABCUpload6
 			outData = outLen = 0;
 
 			mMap.SetData(mStream, mHeader.resmap_offset);
-			if (mMap.offset + mHeader.resmap_length > last)
+			if (mMap.offset + mHeader.resmap_length - 1 > last)
 			{
 				return;
 			}
@@ -52,7 +52,7 @@ namespace WebSupergoo.ABCUpload6
 			}
 			
 			numTypes = mMap.numtypes_zbased + 1;
-			if (mRTL.offset + mRTL.size * numTypes > last)
+			if (mRTL.offset + mRTL.size * numTypes - 1 > last)
 			{
 				return;
 			}
@@ -62,9 +62,9 @@ namespace WebSupergoo.ABCUpload6
 			{
 				if (mRTL.restype == inType)
 				{
-					// The reference list offset is taken from the type-list start, which lies four
-					// bytes before the first entry read here.
-					mRFL.SetData(mStream, mRTL.offset + mRTL.referencelist_offset - 4);
+					// The reference list offset is taken from the type-list start, the count word
+					// that the map's type list offset points to.
+					mRFL.SetData(mStream, mMap.offset + mMap.resourcetypelist_offset + mRTL.referencelist_offset);
 					numRes = mRTL.numres_zbased + 1;
 					break;
 				}
@@ -72,7 +72,7 @@ namespace WebSupergoo.ABCUpload6
 			}
 			// An offset of zero means no matching type was found; zero cannot be a valid position
 			// because the header occupies it.
-			if (mRFL.offset == 0 || mRFL.offset + mRFL.size * numRes > last)
+			if (mRFL.offset == 0 || mRFL.offset + mRFL.size * numRes - 1 > last)
 			{
 				return;
 			}
@@ -88,7 +88,7 @@ namespace WebSupergoo.ABCUpload6
 				mRFL.SetData(mStream, mRFL.offset + mRFL.size);
 			}
 			// Outputs stay zero unless the whole resource body lies inside the stream.
-			if (mData.offset == 0 || mData.res_length < 0 || mData.offset + mData.size + mData.res_length > last)
+			if (mData.offset == 0 || mData.res_length < 0 || mData.offset + mData.size + mData.res_length - 1 > last)
 			{
 				return;
 			}
@@ -171,7 +171,7 @@ namespace WebSupergoo.ABCUpload6
 			
 			public void SetData(SuperStream inStream, int inOffset) 
 			{
-				size = 8;
+				size = 4;
 				offset = inOffset;
 				inStream.Position = offset;
 				res_length = inStream.GetMacLONG();
@@ -235,10 +235,9 @@ namespace WebSupergoo.ABCUpload6
 				resid = inStream.GetMacWORD();
 				inStream.Position = offset + 4;
 				attr_data_offset = inStream.GetMacLONG();
-				// Only the low 24 bits hold the data offset; the shift leaves it eight bits higher
-				// for GetRezByID to add to the data base.
+				// The high byte holds the attributes; only the low 24 bits hold the data offset,
+				// which GetRezByID adds to the data base.
 				attr_data_offset &= 0xffffff;
-				attr_data_offset <<= 8;
 			}
 		}
 

@@ -132,7 +132,8 @@ internal class Utilities
 	long		lPos = inStream.Position;
 	byte[]		data = new byte[inStream.Length];
 
-		inStream.Read (data, 0, (int)inStream.Length);
+		// A SuperStream reads the whole stream from its start, however few bytes each read gives.
+		new SuperStream (inStream).Read (data, 0, data.Length);
 		inStream.Position = lPos;
 
 		return Encoding.GetEncoding (inCodePage).GetString (data);

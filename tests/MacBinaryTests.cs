@@ -59,6 +59,36 @@ namespace BackEnd.Tests
 			}
 		}
 
+		private static byte[] Word(int inValue)
+		{
+			return new byte[] {(byte)(inValue >> 8), (byte)inValue};
+		}
+
+		[Fact]
+		public void ResourceIsFoundByTypeAndID()
+		{
+			// Data at 16: "icon", then "second body" at 8. The map ends the fork: its type list at 28
+			// holds "ICN#" and "TEXT", one reference each (IDs 128 and 200), and no names.
+			byte[] data = SuperStream.OSTypeToBytes(4).Concat(Encoding.ASCII.GetBytes("icon")).Concat(SuperStream.OSTypeToBytes(11)).Concat(Encoding.ASCII.GetBytes("second body")).ToArray();
+			byte[] map = new byte[24].Concat(Word(28)).Concat(Word(70)).Concat(Word(1))
+				.Concat(Encoding.ASCII.GetBytes("ICN#")).Concat(Word(0)).Concat(Word(18))
+				.Concat(Encoding.ASCII.GetBytes("TEXT")).Concat(Word(0)).Concat(Word(30))
+				.Concat(Word(128)).Concat(Word(0xFFFF)).Concat(SuperStream.OSTypeToBytes(0)).Concat(new byte[4])
+				.Concat(Word(200)).Concat(Word(0xFFFF)).Concat(SuperStream.OSTypeToBytes(0x20000008)).Concat(new byte[4]).ToArray();
+			byte[] rez = new uint[] {16, 16 + (uint)data.Length, (uint)data.Length, (uint)map.Length}.SelectMany(SuperStream.OSTypeToBytes).Concat(data).Concat(map).ToArray();
+			RezFork fork = new RezFork();
+			fork.SetData(new SuperStream(new MemoryStream(rez)));
+			string found = "";
+			foreach (string type in new string[] {"ICN#", "TEXT"})
+			{
+				int at, length;
+				fork.GetRezByID(SuperStream.StringToOSType(type), type == "TEXT" ? (ushort)200 : (ushort)128, out at, out length);
+				found += Encoding.ASCII.GetString(rez, at, length) + "|";
+			}
+			Assert.True(fork.IsOK());
+			Assert.Equal("icon|second body|", found);
+		}
+
 		[Fact]
 		public void FileThatIsNotMacBinaryIsSavedAsItCame()
 		{

@@ -23,6 +23,33 @@ namespace BackEnd.Tests
 			Assert.Equal("raw body, not multipart", result);
 		}
 
+		/// <summary>
+		/// A stream that gives at most three bytes a read, as a network stream may.
+		/// </summary>
+		private class Trickle : MemoryStream
+		{
+			public Trickle(byte[] inData) : base(inData) {}
+
+			public override int Read(byte[] inBuffer, int inOffset, int inCount)
+			{
+				return base.Read(inBuffer, inOffset, Math.Min(inCount, 3));
+			}
+		}
+
+		[Fact]
+		public void StreamThatGivesFewBytesAReadIsCopiedAndReadWhole()
+		{
+			byte[] text = Encoding.ASCII.GetBytes("a body that arrives three bytes at a time");
+			string path = Path.Combine(JobTests.NewFolder(), "copy.bin");
+			FileUtils.WriteDataToFile(path, true, new Trickle(text));
+			Assert.Equal(text, File.ReadAllBytes(path));
+
+			Trickle moved = new Trickle(text);
+			moved.Position = 5;
+			Assert.Equal(Encoding.ASCII.GetString(text), Utilities.StreamToString(moved, 65001));
+			Assert.Equal(5, moved.Position);
+		}
+
 		[Fact]
 		public void DisposeDeletesTheSpooledFiles()
 		{
