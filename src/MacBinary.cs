@@ -25,8 +25,8 @@ namespace WebSupergoo.ABCUpload6
         private int FindRezFork()
         {
             RezFork fork = new RezFork();
-            int num = 0;
-            int num2 = 0;
+            int step = 0;
+            int steps = 0;
             // First guess at the resource fork: it follows the data fork, padded up to the next
             // 128-byte boundary. For example, with a data length of 300 the padding is 84, so the
             // fork starts at 128 + 300 + 84 = 512.
@@ -40,12 +40,12 @@ namespace WebSupergoo.ABCUpload6
             // The scan covers at most padding + 128 positions and is capped so it never passes the
             // end of the stream.
             index = this.mDataFork + this.mDataLen;
-            num2 = this.mPadding + 0x80;
-            if (num2 > ((this.Length - 0x80) - this.mDataLen))
+            steps = this.mPadding + 0x80;
+            if (steps > ((this.Length - 0x80) - this.mDataLen))
             {
-                num2 = (this.Length - 0x80) - this.mDataLen;
+                steps = (this.Length - 0x80) - this.mDataLen;
             }
-            for (num = 1; num <= num2; num++)
+            for (step = 1; step <= steps; step++)
             {
                 fork.SetData(new SuperStream(this.mStream, index, this.mRezLen));
                 if (fork.IsOK())

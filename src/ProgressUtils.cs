@@ -97,22 +97,22 @@ namespace WebSupergoo.ABCUpload6
                     chunkSize = contentLength;
                 }
                 buffer = new byte[chunkSize];
-                int num2 = workerRequest.ReadEntityBody(buffer, chunkSize);
+                int read = workerRequest.ReadEntityBody(buffer, chunkSize);
                 // A read of zero or less means the client stopped sending. Everything gathered so
                 // far is discarded and the request is left unfinished.
-                if (num2 <= 0)
+                if (read <= 0)
                 {
                     inState.Note = inSet.Notes.UploadStopped;
                     inModule.DoUpdateProgress(inState.ID);
                     data.Clear();
                     return;
                 }
-                contentLength -= num2;
-                if (num2 < chunkSize)
+                contentLength -= read;
+                if (read < chunkSize)
                 {
                     // The buffer is shrunk to the bytes actually read, so DataStore never receives
                     // trailing zeros.
-                    Array.Resize(ref buffer, num2);
+                    Array.Resize(ref buffer, read);
                 }
                 inState.SetState(length - contentLength, length);
                 inState.FileName = data.Add(buffer);
@@ -131,9 +131,9 @@ namespace WebSupergoo.ABCUpload6
 
             // The gathered body is handed back to the worker request, so the rest of ASP.NET reads
             // it as if it were preloaded.
-            byte[] buffer2 = data.GetUploadData(length);
+            byte[] body = data.GetUploadData(length);
 
-            SetUploadData(workerRequest, buffer2);
+            SetUploadData(workerRequest, body);
 
             data.FinishUp(inApp, inSet);
 
@@ -187,15 +187,15 @@ namespace WebSupergoo.ABCUpload6
                 throw new UnauthorizedAccessException("The dump path lies outside the temporary folder.");
             }
             FileStream stream = new FileStream(inFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-            long i = stream.Length;
-            while (i > 0L)
+            long left = stream.Length;
+            while (left > 0L)
             {
                 byte[] buffer;
                 // The final piece is sized to the bytes left, so the file is cut into chunks with
                 // no extra bytes.
-                if (i < inChunkSize)
+                if (left < inChunkSize)
                 {
-                    buffer = new byte[i];
+                    buffer = new byte[left];
                 }
                 else
                 {
@@ -203,7 +203,7 @@ namespace WebSupergoo.ABCUpload6
                 }
                 stream.Read(buffer, 0, buffer.Length);
                 inData.Add(buffer);
-                i -= buffer.Length;
+                left -= buffer.Length;
             }
             stream.Close();
             return inData.GetBoundary();

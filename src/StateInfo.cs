@@ -52,12 +52,11 @@ namespace WebSupergoo.ABCUpload6
 		public double BytesPerSecondAverage()
 		{
 			double result = 0;
-			// The divisor is seconds despite its name; the average is bytes done over time since
-			// construction.
-			double ms = this.ElapsedMS / 1000;
-			if (ms > 0) 
+			// The average is bytes done over the seconds since construction.
+			double seconds = this.ElapsedMS / 1000;
+			if (seconds > 0) 
 			{
-				result = mBytesDone / ms;
+				result = mBytesDone / seconds;
 			}
 			return result;
 		}

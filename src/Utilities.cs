@@ -96,15 +96,14 @@ internal class Utilities
 	/// </summary>
 	public static string StreamSummary (Stream inStream, int theNum)
 	{
-	string		s2;
-	string		s3;
+	string		header;
+	string		bytes;
 	int			iPos;
 	int			i;
 
 		iPos = (int)inStream.Position;
-		s2 = "";
-		s3 = "";
-		s2 = "At " + iPos + " of " + inStream.Length + ".";
+		bytes = "";
+		header = "At " + iPos + " of " + inStream.Length + ".";
 		inStream.Position = 0;
     
 		if (inStream.Length < theNum) {
@@ -112,18 +111,18 @@ internal class Utilities
 		}
     
 		for (i=1; i<=theNum; i++) {
-			s3 = s3 + inStream.ReadByte ();
+			bytes = bytes + inStream.ReadByte ();
 			if (i != theNum) {
-				s3 = s3 + ", ";
+				bytes = bytes + ", ";
 			}
 		}
     
 		inStream.Position = iPos;
     
 		if (theNum == inStream.Length) {
-			return s2 + " [" + s3 + "]";
+			return header + " [" + bytes + "]";
 		} else {
-			return s2 + " [" + s3 + ",...]";
+			return header + " [" + bytes + ",...]";
 		}
 	}
     
