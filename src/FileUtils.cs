@@ -30,7 +30,7 @@ internal class FileUtils
 		// test if this is really a stream operation (make sure the : only occurs within filename)
 		// c:\filename:stream
 
-		if (i <= (2) || i <= inPath.LastIndexOf ('\\')) {
+		if (i <= 2 || i <= inPath.LastIndexOf ('\\')) {
 			return new FileStream (inPath, inMode, inAccess, FileShare.Read);
 		}
 		return MakeFileStream (inPath, inMode, inAccess);
@@ -44,13 +44,13 @@ internal class FileUtils
 		// create a file stream using native code
 		switch (inAccess) {
 		case FileAccess.Read:
-			a = (uint)0x80000000;
+			a = 0x80000000;
 			break;
 		case FileAccess.Write:
-			a = (uint)0x40000000;
+			a = 0x40000000;
 			break;
 		default:
-			a = (uint)0xC0000000;
+			a = 0xC0000000;
 			break;
 		}
 
@@ -88,7 +88,7 @@ internal class FileUtils
 		finally {
 			fs.Close ();
 		}
-		if (len != (int)data.Length) {
+		if (len != data.Length) {
 			throw new IOException ("Could not read all data from file.");
 		}
 		return data;
@@ -99,7 +99,7 @@ internal class FileUtils
 	byte[]	data = new byte[inStream.Length];
 	int		len = inStream.Read (data, 0, data.Length);
 
-		if (len != (int)data.Length) {
+		if (len != data.Length) {
 			throw new IOException ("Could not read all data from stream.");
 		}
 		return data;

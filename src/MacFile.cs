@@ -92,9 +92,7 @@ internal class MacFile
 
 	protected void SaveData (string inPath)
 	{
-	string		dpath = inPath;
-
-		FileUtils.WriteDataToFile (dpath, mOverwrite, mMacBinary.DataStream);
+		FileUtils.WriteDataToFile (inPath, mOverwrite, mMacBinary.DataStream);
 	}
 	
 	protected void SaveStreams (string inPath)

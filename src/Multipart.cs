@@ -190,7 +190,7 @@ namespace WebSupergoo.ABCUpload6
 				}
 				// With file spooling on but no temp file, more than 64 MB of in-memory data
 				// (0x4000000 bytes) is discarded rather than held.
-				if (mDumpFiles && (mTempFile == null) && (mDataLen > (long)0x4000000))
+				if (mDumpFiles && (mTempFile == null) && (mDataLen > 0x4000000))
 				{
 					Log.UniqueError("Large corrupt upload detected. Flushing data store.");
 					mData.Clear();
@@ -498,7 +498,7 @@ namespace WebSupergoo.ABCUpload6
 							mBoundaryFull			= Boundary.GetMultipartBoundary(ss);
 							mBoundarySafe			= Boundary.GetSafeMultipartBoundary(ss);
 							processbuffers			= (mBoundaryFull.Length > 0 && mBoundarySafe.Length > 0);
-							ss.Position				= (int)0;
+							ss.Position				= 0;
 
 							if (processbuffers)
 							{

@@ -83,7 +83,7 @@ public class Progress
 		try {
 			byte[] raw = new byte[4];
 			new RNGCryptoServiceProvider().GetNonZeroBytes(raw);
-			return Math.Abs((int) ( (raw[0]) + (raw[1]<<8) + (raw[2]<<16) + (raw[3]<<24) ));
+			return Math.Abs(raw[0] + (raw[1]<<8) + (raw[2]<<16) + (raw[3]<<24));
 		}
 		catch (Exception e) {
 			if (Settings.Current.Advanced.LogExceptions) {
@@ -200,7 +200,7 @@ public class Progress
 		get {
 			try {
 				// 2500 ms gives 2.5 seconds.
-				return (double) ((double)mInfo.ElapsedMS / 1000);
+				return mInfo.ElapsedMS / 1000;
 			}
 			catch (Exception e) {
 				if (Settings.Current.Advanced.LogExceptions) {

@@ -117,7 +117,6 @@ namespace WebSupergoo.ABCUpload6
                 inState.SetState(length - contentLength, length);
                 inState.FileName = data.Add(buffer);
                 inModule.DoUpdateProgress(inState.ID);
-                buffer = null;
             }
 
             // When a dump path is given, the data is reloaded from that file. Its boundary then
