@@ -55,8 +55,8 @@ internal class FileUtils
 		}
 
 		// FileMode is passed as the CreateFile creation disposition; the two share numbers for
-		// CreateNew through Truncate. Share mode 1 allows other readers, as FileShare.Read does.
-		h = CreateFile (inPath, a, 1, 0, (uint)inMode, 0x80, 0);
+		// CreateNew through Truncate. Sharing is FileShare.Read, which allows other readers.
+		h = CreateFile (inPath, a, (uint)FileShare.Read, 0, (uint)inMode, 0x80, 0);
 		if (h == -1) {
 			int	code = Marshal.GetLastWin32Error();
 

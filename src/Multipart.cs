@@ -36,10 +36,10 @@ namespace WebSupergoo.ABCUpload6
 				// The first two bytes are the leading "--" of the delimiter, which the header
 				// value does not include. A boundary of "--abc" gives "multipart/form-data;
 				// boundary=abc".
-				if (!(inBoundary != null && inBoundary.Length > 2)) return "";
+				if (!(inBoundary != null && inBoundary.Length > Multipart.sDashDash.Length)) return "";
 
-				byte[] bound = new byte[inBoundary.Length - 2];
-				Array.Copy(inBoundary,2,bound,0,inBoundary.Length - 2);
+				byte[] bound = new byte[inBoundary.Length - Multipart.sDashDash.Length];
+				Array.Copy(inBoundary,Multipart.sDashDash.Length,bound,0,inBoundary.Length - Multipart.sDashDash.Length);
 				inBoundary = bound;
 
 				return Multipart.sContentType + Encoding.ASCII.GetString(inBoundary);
@@ -84,7 +84,7 @@ namespace WebSupergoo.ABCUpload6
 
 						if (altstart)
 						{
-							len += 2;
+							len += Multipart.sDashDash.Length;
 						}
 
 						buf = new byte[len];
@@ -92,7 +92,7 @@ namespace WebSupergoo.ABCUpload6
 						if (altstart)
 						{
 							Multipart.sDashDash.CopyTo(buf,0);
-							ss.Read(buf,2,(int)len - 2);
+							ss.Read(buf,Multipart.sDashDash.Length,(int)len - Multipart.sDashDash.Length);
 						}
 						else
 						{
@@ -124,10 +124,10 @@ namespace WebSupergoo.ABCUpload6
 
 				// If the dashed form is absent, retries without its first two bytes; an empty
 				// result marks the input as not parseable.
-				if (result < 0 && buf.Length > 2)
+				if (result < 0 && buf.Length > Multipart.sDashDash.Length)
 				{
-					byte[] buf2 = new byte[buf.Length - 2];
-					Array.Copy(buf,2,buf2,0,buf.Length - 2);
+					byte[] buf2 = new byte[buf.Length - Multipart.sDashDash.Length];
+					Array.Copy(buf,Multipart.sDashDash.Length,buf2,0,buf.Length - Multipart.sDashDash.Length);
 					buf = buf2;
 
 					ss.Position = 0;
@@ -550,7 +550,7 @@ namespace WebSupergoo.ABCUpload6
 								ss.Position	= start;
 								ss.Read(buf,0,buf.Length);
 								// Steps past the CRLF that ends this header line.
-								ss.Position += 2;
+								ss.Position += Multipart.sCRLF.Length;
 
 								CurrentField.AddAttribute(buf,mCodePage);
 							}
@@ -573,7 +573,7 @@ namespace WebSupergoo.ABCUpload6
 								// When the boundary is found, the data ends two bytes before it,
 								// at the CRLF that precedes the delimiter; that CRLF is not part
 								// of the field value.
-								end					-= start + 2;
+								end					-= start + Multipart.sCRLF.Length;
 
 								if (end > 0)
 								{
