@@ -1,5 +1,5 @@
 /******************************************/
-/*    Services for Macinstosh File Types   */
+/*    Services for Macintosh File Types   */
 /******************************************/
 using System;
 using System.Collections;
@@ -134,7 +134,7 @@ namespace WebSupergoo.ABCUpload6 {
 			// (http://developer.apple.com/techpubs/mac/Files/Files-210.html)
 
 			// Note that this list is far from exhaustive, serving mainly as a backup to the Services for
-			// Macinstosh file type settings.
+			// Macintosh file type settings.
 			
 			AddEntry(inList, "AB65", "AD65", "P65", "Pagemaker 6.5");
 			AddEntry(inList, "ALB4", "ALD4", "PM4", "Pagemaker 4");
