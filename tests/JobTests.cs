@@ -31,9 +31,9 @@ namespace BackEnd.Tests
 		/// <summary>
 		/// Runs the module's upload loop over the request, as ProgressModule does past the licence check.
 		/// </summary>
-		internal static Multipart.Form Spool(HttpContext inContext, StateInfo inState)
+		internal static Multipart.Form Spool(HttpContext inContext, StateInfo inState, string inDumpPath = null)
 		{
-			ProgressUtils.DoUpload(new ProgressModule(), inContext.ApplicationInstance, inState, Settings.Current, null);
+			ProgressUtils.DoUpload(new ProgressModule(), inContext.ApplicationInstance, inState, Settings.Current, inDumpPath);
 			return (Multipart.Form)inContext.Items[Multipart.Form.KeyName];
 		}
 

@@ -51,8 +51,7 @@ namespace BackEnd.Tests
 			{
 				result += AspNetHost.Current.Post("dump=" + dump + "&temp=" + folder, "", new byte[0], 10, c => {
 					TempFile.SetTempPath(c.Request.QueryString["temp"], false);
-					ProgressUtils.DoUpload(new ProgressModule(), c.ApplicationInstance, SharedState.Create(803), Settings.Current, c.Request.QueryString[Settings.Current.QueryFields.DumpPath]);
-					Multipart.Form form = (Multipart.Form)c.Items[Multipart.Form.KeyName];
+					Multipart.Form form = JobTests.Spool(c, SharedState.Create(803), c.Request.QueryString[Settings.Current.QueryFields.DumpPath]);
 					return form.Count + "|" + c.Request.Form["note"] + "|" + File.ReadAllText(form[2].TempFile.Path) + "|";
 				});
 			}
